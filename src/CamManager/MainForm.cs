@@ -84,6 +84,7 @@ namespace CamManager
                                     {
                                         PlayerForm f = camerasQueue.ElementAt(0);
                                         camerasQueue.Remove(f);
+                                        f.HasCloseRequest = true;
                                         f.Close();
                                     }
                                     catch (Exception ex)

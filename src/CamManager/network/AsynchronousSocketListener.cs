@@ -235,7 +235,9 @@ namespace CamManager.network
                     case 0:
                         return Utils.NETWORK_COMMAND_WRONG_PROTO;
                     case 4:
-                        cam.url = parts[0] + ":" + parts[1];
+                        cam.id = new Guid(parts[0]);
+                        cam.name = parts[1];
+                        cam.url = parts[2] + ":" + parts[3];
                         break;
                     case 6:
                         cam.id = new Guid(parts[0]);
