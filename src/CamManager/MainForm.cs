@@ -221,7 +221,7 @@ namespace CamManager
                 {
                     lock (queueLock)
                     {
-                        for (int i = 0; i < camerasQueue.Count; i++)
+                        for (int i = camerasQueue.Count - 1; i >= 0; i--)
                         {
                             PlayerForm pf = camerasQueue.ElementAt(i);
                             camerasQueue.Remove(pf);

@@ -10,11 +10,12 @@ namespace CamManager.Tests
     // A camera that answers: a TCP listener on 127.0.0.1 that takes each player's connection.
     public class Camera : IDisposable
     {
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener listener;
         private readonly List<TcpClient> players = new List<TcpClient>();
 
-        public Camera()
+        public Camera(int port = 0)
         {
+            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
         }
 
@@ -31,6 +32,12 @@ namespace CamManager.Tests
             }
             players.Add(listener.AcceptTcpClient());
             return true;
+        }
+
+        // Whether every player that reached the camera has closed its connection.
+        public bool Released()
+        {
+            return players.TrueForAll(player => player.Client.Poll(0, SelectMode.SelectRead) && player.Available == 0);
         }
 
         public void Dispose()
@@ -81,6 +88,11 @@ namespace CamManager.Tests
             using (Camera camera = new Camera())
             {
                 Stop(Open("cmd:create:{0}:Login:user:secret:127.0.0.1:{1}/live~", camera));
+            }
+            // An address without a port, given with its scheme, is played on RTSP's own port.
+            using (Camera camera = new Camera(554))
+            {
+                Stop(Open("cmd:create:{0}:Login:user:secret:rtsp://127.0.0.1/live~", camera));
             }
         }
 
@@ -167,6 +179,7 @@ namespace CamManager.Tests
             Assert.Equal("error:wrong protocol~", program.Send("cmd:play:" + Guid.NewGuid() + "~"));
             Assert.Equal("error:wrong protocol~", program.Send("cmd:create:" + Guid.NewGuid() + ":Few:127.0.0.1~"));
             Assert.Equal("error:wrong protocol~", program.Send("cmd:create-direct:" + Guid.NewGuid() + ":Few~"));
+            Assert.Equal("", program.Send("cmd:stop:not-a-guid~"));
         }
     }
 
@@ -176,8 +189,15 @@ namespace CamManager.Tests
         public void ShutdownAnswersThenTheProgramExits()
         {
             using (RunningProgram program = new RunningProgram())
+            using (Camera camera = new Camera())
             {
+                for (int i = 0; i < 2; i++)
+                {
+                    program.Send("cmd:create-direct:" + Guid.NewGuid() + ":Shut" + i + ":rtsp://127.0.0.1:" + camera.Port + "/cam~");
+                    Assert.True(camera.Reached(), "the player did not reach the camera");
+                }
                 Assert.Equal("ok:~", program.Send("cmd:shutdown~"));
+                Assert.True(camera.Released(), "a player goes on playing");
                 Assert.True(program.Process.WaitForExit(10000), "the program goes on");
                 Assert.Contains("Read 13 bytes from socket.", File.ReadAllText(Path.Combine(program.Folder, "log", "cam_controler.txt")));
             }

@@ -82,6 +82,7 @@ namespace CamManager.network
             catch (Exception e)
             {
                 Utils.LogToFile(e.StackTrace);
+                listener.Close();
             }
 
         }
@@ -95,15 +96,22 @@ namespace CamManager.network
                 new Thread(
                     new ThreadStart(() =>
                         {
-                            // Get the socket that handles the client request.  
-                            Socket listener = (Socket)ar.AsyncState;
-                            Socket handler = listener.EndAccept(ar);
+                            try
+                            {
+                                // Get the socket that handles the client request.  
+                                Socket listener = (Socket)ar.AsyncState;
+                                Socket handler = listener.EndAccept(ar);
 
-                            // Create the state object.  
-                            StateObject state = new StateObject();
-                            state.workSocket = handler;
-                            handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
-                                new AsyncCallback(ReadCallback), state);
+                                // Create the state object.  
+                                StateObject state = new StateObject();
+                                state.workSocket = handler;
+                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
+                                    new AsyncCallback(ReadCallback), state);
+                            }
+                            catch (Exception e)
+                            {
+                                Utils.LogToFile(e.ToString());
+                            }
                         })).Start();
             }
             catch(Exception e)
@@ -129,8 +137,9 @@ namespace CamManager.network
                 if (bytesRead > 0)
                 {
                     // There  might be more data, so store the data received so far.  
-                    state.sb.Append(Encoding.UTF8.GetString(
-                        state.buffer, 0, bytesRead));
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                    state.sb.Append(chars, 0, state.decoder.GetChars(
+                        state.buffer, 0, bytesRead, chars, 0));
 
                     // Check for end-of-file tag. If it is not there, read   
                     // more data.  
@@ -152,10 +161,15 @@ namespace CamManager.network
                         new AsyncCallback(ReadCallback), state);
                     }
                 }
+                else
+                {
+                    handler.Close();
+                }
             }
             catch(Exception e)
             {
                 Utils.LogToFile(e.ToString());
+                ((StateObject)ar.AsyncState).workSocket.Close();
             }
         }
 
@@ -173,6 +187,7 @@ namespace CamManager.network
             catch(Exception e)
             {
                 Utils.LogToFile(e.ToString());
+                handler.Close();
             }
         }
           
@@ -193,6 +208,7 @@ namespace CamManager.network
             catch(Exception e)
             {
                 Utils.LogToFile(e.ToString());
+                ((Socket)ar.AsyncState).Close();
             }
         }
 
@@ -205,10 +221,10 @@ namespace CamManager.network
             {
                 return Utils.NETWORK_COMMAND_WRONG_PROTO;
             }
-            cmd = cmd.Replace(Utils.NETWORK_COMMAND_HEADER, "");
+            cmd = cmd.Substring(Utils.NETWORK_COMMAND_HEADER.Length);
             if (cmd.StartsWith(Utils.NETWORK_COMMAND_CREATE_DIRECT))
             {
-                cmd = cmd.Replace(Utils.NETWORK_COMMAND_CREATE_DIRECT, "");
+                cmd = cmd.Substring(Utils.NETWORK_COMMAND_CREATE_DIRECT.Length);
                 string[] parts = cmd.Split(new char[] { ':' });
                 CameraDTO cam = new CameraDTO();
                 if (4 > parts.Length)
@@ -227,7 +243,7 @@ namespace CamManager.network
             }
             else if (cmd.StartsWith(Utils.NETWORK_COMMAND_CREATE))
             {
-                cmd = cmd.Replace(Utils.NETWORK_COMMAND_CREATE, "");
+                cmd = cmd.Substring(Utils.NETWORK_COMMAND_CREATE.Length);
                 string[] parts = cmd.Split(new char[] { ':' });
                 CameraDTO cam = new CameraDTO();
                 switch (parts.Length)// camera with RTSP authentication ~ 6  or without ~ 4
@@ -291,5 +307,7 @@ namespace CamManager.network
         public byte[] buffer = new byte[BufferSize];
         // Received data string.  
         public StringBuilder sb = new StringBuilder();
+        // Decoder that keeps a character split across two receives.  
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
     }
 }

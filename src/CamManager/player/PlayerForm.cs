@@ -83,14 +83,15 @@ namespace CamManager.player
         string FormPlayRequest()
         {
             string userNamePwd = PROTO_RTSP;
-            if (CameraUrl.StartsWith(PROTO_RTSP))
-                userNamePwd = string.Empty;
+            string url = CameraUrl;
+            if (url.StartsWith(PROTO_RTSP))
+                url = url.Substring(PROTO_RTSP.Length);
             if (!string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password))
             {
                 userNamePwd = userNamePwd + Username + ":" + Password + "@";
                 
             }
-            userNamePwd += CameraUrl;
+            userNamePwd += url;
             Utils.LogToFile("Will now play " + CameraUrl + "\r\n");
 
             return userNamePwd;
