@@ -144,7 +144,7 @@ namespace CamManager.network
                     // Check for end-of-file tag. If it is not there, read   
                     // more data.  
                     content = state.sb.ToString();
-                    if (content.IndexOf("~") > -1)
+                    if (content.IndexOf(END_OF_TRANSMISSION_SUFFIX) > -1)
                     {
                         // All the data has been read from the   
                         // client. Execute the command.  
@@ -178,7 +178,7 @@ namespace CamManager.network
             try
             {
                 // Convert the string data to byte data using UTF-8 encoding.  
-                byte[] byteData = Encoding.UTF8.GetBytes(data + "~");
+                byte[] byteData = Encoding.UTF8.GetBytes(data + END_OF_TRANSMISSION_SUFFIX);
 
                 // Begin sending the data to the remote device.  
                 handler.BeginSend(byteData, 0, byteData.Length, 0,
@@ -216,7 +216,7 @@ namespace CamManager.network
         private static string ExecuteNetworkCommand(string cmd)
         {
             cmd = cmd.Replace(Environment.NewLine, "");
-            cmd = cmd.Replace("~", "");
+            cmd = cmd.Replace(END_OF_TRANSMISSION_SUFFIX, "");
             if (!cmd.StartsWith(Utils.NETWORK_COMMAND_HEADER))
             {
                 return Utils.NETWORK_COMMAND_WRONG_PROTO;
