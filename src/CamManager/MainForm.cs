@@ -237,7 +237,7 @@ namespace CamManager
             });
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             StopThreads();
         }
