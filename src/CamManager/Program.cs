@@ -8,7 +8,7 @@ namespace CamManager
     static class Program
     {
 
-        private static MainForm f1;
+        private static MainForm mainForm;
         /// <summary>
         /// Provides another instance of the running process, if any. If not,  null is returned.
         /// </summary>
@@ -25,7 +25,7 @@ namespace CamManager
 
         public static MainForm GetMainForm()
         {
-            return f1;
+            return mainForm;
         }
 
         /// <summary>
@@ -42,8 +42,8 @@ namespace CamManager
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                f1 = new MainForm();
-                Application.Run(f1);
+                mainForm = new MainForm();
+                Application.Run(mainForm);
             }
         }
     }
