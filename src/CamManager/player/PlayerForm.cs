@@ -82,19 +82,19 @@ namespace CamManager.player
 
         string FormPlayRequest()
         {
-            string userNamePwd = PROTO_RTSP;
+            string request = PROTO_RTSP;
             string url = CameraUrl;
             if (url.StartsWith(PROTO_RTSP))
                 url = url.Substring(PROTO_RTSP.Length);
             if (!string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password))
             {
-                userNamePwd = userNamePwd + Username + ":" + Password + "@";
+                request = request + Username + ":" + Password + "@";
                 
             }
-            userNamePwd += url;
+            request += url;
             Utils.LogToFile("Will now play " + CameraUrl + "\r\n");
 
-            return userNamePwd;
+            return request;
         }
 
         private void SetupTimer()
